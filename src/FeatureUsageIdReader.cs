@@ -47,12 +47,10 @@ namespace ZalriLio.Flyway.Dev.Telemetry
                 if (_fileSystem.File.Exists(oldIdPath))
                 {
                     var oldIdContents = _fileSystem.File.ReadAllText(oldIdPath, System.Text.Encoding.UTF8).Trim();
-                    // Move fails if idPath already exists, e.g. with invalid contents; the catch
-                    // then returns a fresh id without saving it.
                     if (Guid.TryParse(oldIdContents, out _))
                     {
                         // migrate the id to the new location
-                        _fileSystem.File.Move(oldIdPath, idPath);
+                        _fileSystem.File.Move(oldIdPath, idPath, true);
 
                         // if this works, we're done - we can use the migrated id
                         return oldIdContents;
