@@ -58,8 +58,7 @@ namespace ZalriLio.Flyway.Dev.Telemetry
                 }
 
                 _logger.LogVerbose("Generating new feature usage id");
-                var id = Guid.NewGuid();
-                var newId = id.ToString();
+                var newId = Guid.NewGuid().ToString();
 
                 // do this last so the read doesn't find an id file and break our recovery from a name/id change
                 _fileSystem.Directory.CreateDirectory(commonAppDataFolder);
