@@ -80,7 +80,7 @@ namespace ZalriLio.Flyway.Dev.Telemetry
 
     public sealed class NullExceptionReporter : IExceptionReporter
     {
-        public void ReportUnhandledError(System.Exception exception) {}
+        public void ReportUnhandledError(Exception exception) {}
     }
 
     /// <summary>
